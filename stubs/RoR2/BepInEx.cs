@@ -53,6 +53,7 @@ namespace BepInEx.Configuration {
     public class ConfigFile {
         readonly Dictionary<string, string> fileValues = new Dictionary<string, string>();
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
+
         public ConfigFile(string path) {
             ConfigFilePath = path;
             if (!File.Exists(path)) return;
@@ -73,9 +74,10 @@ namespace BepInEx.Configuration {
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription) {
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            var value = fileValues.TryGetValue(section + "\n" + key, out var text)
+                ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
+            var entry = new ConfigEntry<T>(this, section, key, value, configDescription);
             entries.Add(entry);
-            if (fileValues.TryGetValue(section + "\n" + key, out var text)) entry.BoxedValue = Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
             Save();
             return entry;
         }
@@ -114,9 +116,9 @@ namespace BepInEx.Configuration {
     public sealed class ConfigEntry<T> : ConfigEntryBase {
         T value;
 
-        internal ConfigEntry(ConfigFile configFile, string section, string key, T defaultValue, ConfigDescription description)
+        internal ConfigEntry(ConfigFile configFile, string section, string key, T value, ConfigDescription description)
             : base(configFile, section, key, description) {
-            value = defaultValue;
+            this.value = Held(value);
         }
 
         public event EventHandler SettingChanged;
@@ -124,12 +126,16 @@ namespace BepInEx.Configuration {
         public T Value {
             get { return value; }
             set {
-                if (Description.AcceptableValues != null) value = (T)Description.AcceptableValues.Clamp(value);
+                value = Held(value);
                 if (Equals(this.value, value)) return;
                 this.value = value;
                 ConfigFile.Save();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
+        }
+
+        T Held(T value) {
+            return Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
         }
 
         public override object BoxedValue {
