@@ -36,22 +36,22 @@ namespace RiskUIFix {
 
             try {
                 var harmony = new Harmony(GUID);
-                Type provider = typeof(TooltipProvider);
+                Type providerType = typeof(TooltipProvider);
 
                 // Refuse SetTooltip while the provider is marked as suppressed.
-                var setTooltip = AccessTools.Method(provider, "SetTooltip");
+                var setTooltip = AccessTools.Method(providerType, "SetTooltip");
                 PatchDirect(harmony, setTooltip, "SetTooltipPrefix", null);
 
                 // Entering the provider clears the suppression.
-                var onPointerEnter = FindExplicitInterfaceMethod(provider, "OnPointerEnter");
+                var onPointerEnter = FindExplicitInterfaceMethod(providerType, "OnPointerEnter");
                 PatchDirect(harmony, onPointerEnter, "PointerEnterPrefix", null);
 
                 // Leaving the provider marks it as suppressed.
-                var onPointerExit = FindExplicitInterfaceMethod(provider, "OnPointerExit");
+                var onPointerExit = FindExplicitInterfaceMethod(providerType, "OnPointerExit");
                 PatchDirect(harmony, onPointerExit, null, "PointerExitPostfix");
 
                 // Selecting the provider also clears the suppression.
-                var onSelect = AccessTools.Method(provider, "OnSelect");
+                var onSelect = AccessTools.Method(providerType, "OnSelect");
                 PatchDirect(harmony, onSelect, "SelectPrefix", null);
 
                 // DifficultyTextController belongs to another mod; resolve it
@@ -126,7 +126,7 @@ namespace RiskUIFix {
         static readonly ConditionalWeakTable<TMP_Text, object> _originalObjectiveFontSizes
             = new ConditionalWeakTable<TMP_Text, object>();
 
-        static FieldInfo _dtcTimerCentiRecolorer; // MaterialHud.DifficultyTextController.timerCentiTextRecolorer
+        static FieldInfo _timerCentiRecolorer; // MaterialHud.DifficultyTextController.timerCentiTextRecolorer
         static FieldInfo _recolorerTarget; // MaterialHud.RedToColorRemapperIndividual.target
         static bool _difficultyResolved;
 
@@ -139,13 +139,13 @@ namespace RiskUIFix {
                     RiskUIFixPlugin.Log.LogWarning("Difficulty widget types not found.");
                     return false;
                 }
-                _dtcTimerCentiRecolorer = AccessTools.Field(ctrlType, "timerCentiTextRecolorer");
+                _timerCentiRecolorer = AccessTools.Field(ctrlType, "timerCentiTextRecolorer");
                 _recolorerTarget = AccessTools.Field(remapType, "target");
-                _difficultyResolved = _dtcTimerCentiRecolorer != null && _recolorerTarget != null;
+                _difficultyResolved = _timerCentiRecolorer != null && _recolorerTarget != null;
                 if (!_difficultyResolved) {
                     RiskUIFixPlugin.Log.LogWarning(
                         "Some difficulty widget fields were not found; " +
-                        "timerCentiTextRecolorer=" + (_dtcTimerCentiRecolorer != null) +
+                        "timerCentiTextRecolorer=" + (_timerCentiRecolorer != null) +
                         " target=" + (_recolorerTarget != null));
                 }
             }
@@ -218,9 +218,9 @@ namespace RiskUIFix {
             else {
                 baseline = (float)boxed;
             }
-            float calcSize = baseline * percent / 100f;
-            if (label.fontSize != calcSize) {
-                label.fontSize = calcSize;
+            float scaledSize = baseline * percent / 100f;
+            if (label.fontSize != scaledSize) {
+                label.fontSize = scaledSize;
             }
         }
 
@@ -234,14 +234,13 @@ namespace RiskUIFix {
             if (instance == null) return;
             if (!ResolveDifficultyFields()) return;
             if (RiskUIFixPlugin.ShowTimerCentiseconds == null) return;
-            var recolorerRaw = _dtcTimerCentiRecolorer.GetValue(instance);
-            if (recolorerRaw == null) return;
-            var target = _recolorerTarget.GetValue(recolorerRaw);
-            var go = target as Behaviour;
-            if (go == null) return;
+            var recolorer = _timerCentiRecolorer.GetValue(instance);
+            if (recolorer == null) return;
+            var centiText = _recolorerTarget.GetValue(recolorer) as Behaviour;
+            if (centiText == null) return;
             bool show = RiskUIFixPlugin.ShowTimerCentiseconds.Value;
-            if (go.gameObject.activeSelf != show) {
-                go.gameObject.SetActive(show);
+            if (centiText.gameObject.activeSelf != show) {
+                centiText.gameObject.SetActive(show);
             }
         }
 
