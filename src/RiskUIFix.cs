@@ -88,8 +88,7 @@ namespace RiskUIFix {
         // Finds an explicit interface implementation ("ns.IFace.Method") by
         // method name.
         static MethodInfo FindExplicitInterfaceMethod(Type type, string methodName) {
-            var all = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            foreach (var m in all) {
+            foreach (var m in type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)) {
                 if (m.Name.EndsWith("." + methodName, StringComparison.Ordinal)) return m;
             }
             return null;
@@ -206,8 +205,7 @@ namespace RiskUIFix {
         }
 
         static void ApplyObjectiveSize(object tracker, float percent) {
-            var labelRaw = _trackerLabelField.GetValue(tracker);
-            var label = labelRaw as TextMeshProUGUI;
+            var label = _trackerLabelField.GetValue(tracker) as TextMeshProUGUI;
             if (label == null) return;
             object boxed;
             float baseline;
@@ -320,13 +318,12 @@ namespace RiskUIFix {
                             && pp[1].ParameterType == sliderConfigType) { ctor = c; break; }
                     }
                 }
-                object sliderConfigObj;
                 object option;
                 if (ctor != null) {
-                    sliderConfigObj = Activator.CreateInstance(sliderConfigType);
+                    var sliderConfig = Activator.CreateInstance(sliderConfigType);
                     var maxField = sliderConfigType.GetField("max");
-                    if (maxField != null) maxField.SetValue(sliderConfigObj, 300f);
-                    option = ctor.Invoke(new object[] { RiskUIFixPlugin.ObjectiveTextSize, sliderConfigObj });
+                    if (maxField != null) maxField.SetValue(sliderConfig, 300f);
+                    option = ctor.Invoke(new object[] { RiskUIFixPlugin.ObjectiveTextSize, sliderConfig });
                 }
                 else {
                     foreach (var c in sliderType.GetConstructors()) {
@@ -347,8 +344,7 @@ namespace RiskUIFix {
         }
 
         static bool SetTooltipPrefix(TooltipProvider __instance) {
-            object marker;
-            return !_suppressed.TryGetValue(__instance, out marker);
+            return !_suppressed.TryGetValue(__instance, out _);
         }
 
         static void PointerEnterPrefix(TooltipProvider __instance) {
