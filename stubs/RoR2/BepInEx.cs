@@ -12,7 +12,7 @@ using BepInEx.Logging;
 namespace BepInEx {
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute {
-        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
+        public BepInPlugin(string guid, string name, string version) { Name = name; }
 
         public string Name { get; }
     }
@@ -118,7 +118,7 @@ namespace BepInEx.Configuration {
 
         internal ConfigEntry(ConfigFile configFile, string section, string key, T value, ConfigDescription description)
             : base(configFile, section, key, description) {
-            this.value = Held(value);
+            this.value = Clamped(value);
         }
 
         public event EventHandler SettingChanged;
@@ -126,7 +126,7 @@ namespace BepInEx.Configuration {
         public T Value {
             get { return value; }
             set {
-                value = Held(value);
+                value = Clamped(value);
                 if (Equals(this.value, value)) return;
                 this.value = value;
                 ConfigFile.Save();
@@ -134,7 +134,7 @@ namespace BepInEx.Configuration {
             }
         }
 
-        T Held(T value) {
+        T Clamped(T value) {
             return Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
         }
 
